@@ -14,8 +14,8 @@ using System.Windows.Forms;
 
 internal sealed class IdeoraPatchUpdaterForm : Form
 {
-    private const string LatestUrl = "https://updates.example/api/client/latest?arch=x64";
-    private const string LegacyPatchUrl = "https://downloads.example/generated/client/client-windows-1.6.7-to-1.6.12-patch.zip";
+    private static readonly string LatestUrl = Environment.GetEnvironmentVariable("IDEORA_LATEST_URL") ?? "https://updates.example/api/client/latest?arch=x64";
+    private static readonly string LegacyPatchUrl = Environment.GetEnvironmentVariable("IDEORA_LEGACY_PATCH_URL") ?? "https://downloads.example/generated/client/client-windows-1.6.7-to-1.6.12-patch.zip";
     private const string LegacyPatchSha256 = "b121cd38336ac473c8ae352a2180fcbc747bddfbb193daa2bd588c7f45e97c5e";
     private const long LegacyPatchSize = 960041;
     private readonly Label _status;
