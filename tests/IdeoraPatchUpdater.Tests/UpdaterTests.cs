@@ -15,6 +15,7 @@ public sealed class UpdaterTests : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ideora-test-" + Guid.NewGuid().ToString("N"));
     private readonly List<Process> _processes = new();
     private string App => Path.Combine(_root, "home", ".local", "share", "Ideora", "App");
+    private string LogFile => Path.Combine(_root, "tmp", "IdeoraPatchUpdater.log");
 
     [Fact]
     public void PatchUpdateClosesIdeoraAndReplacesProgramFilesOnly()
@@ -32,7 +33,7 @@ public sealed class UpdaterTests : IDisposable
         foreach (string skipped in new[] { "installer/setup.txt", "PATCH_VERSION.txt", "SHA256SUMS.txt", "sub/安装Ideora.cmd", "sub/卸载Ideora.cmd" })
             Assert.False(File.Exists(Path.Combine(App, skipped)), skipped);
         Assert.Equal("用户自己的作品", File.ReadAllText(Path.Combine(App, "用户数据", "作品.txt")));
-        string log = File.ReadAllText(Path.Combine(_root, "tmp", "IdeoraPatchUpdater.log"));
+        string log = File.ReadAllText(LogFile);
         Assert.Contains("开始修复；当前版本=1.6.11", log);
         Assert.Contains("更新文件已复制", log);
     }
@@ -84,9 +85,7 @@ public sealed class UpdaterTests : IDisposable
             string patch = Package("patch", "sub/插件.txt", "用户数据/作品.txt", "installer/setup.txt", "PATCH_VERSION.txt", "SHA256SUMS.txt", "sub/安装Ideora.cmd", "sub/卸载Ideora.cmd");
             args += " --patch-from " + patchFrom + " --patch " + patch + " --full " + Package("full", "FULL_PACKAGE.txt");
         }
-        var info = new ProcessStartInfo("dotnet", Path.Combine(Build("server"), "UpdateServer.dll") + " " + args) { RedirectStandardOutput = true };
-        Process server = Process.Start(info);
-        _processes.Add(server);
+        Process server = Start(new ProcessStartInfo("dotnet", Path.Combine(Build("server"), "UpdateServer.dll") + " " + args) { RedirectStandardOutput = true });
         Assert.StartsWith("listening", server.StandardOutput.ReadLine());
         return port;
     }
@@ -123,9 +122,8 @@ public sealed class UpdaterTests : IDisposable
 
     private void AssertFails(Process updater, string reason, string installed)
     {
-        string log = Path.Combine(_root, "tmp", "IdeoraPatchUpdater.log");
-        for (int i = 0; i < 600 && !(File.Exists(log) && File.ReadAllText(log).Contains("修复失败：")); i++) Thread.Sleep(100);
-        string text = File.ReadAllText(log);
+        for (int i = 0; i < 600 && !(File.Exists(LogFile) && File.ReadAllText(LogFile).Contains("修复失败：")); i++) Thread.Sleep(100);
+        string text = File.ReadAllText(LogFile);
         Assert.Contains("修复失败：", text);
         Assert.Contains(reason, text.Substring(text.IndexOf("修复失败：")));
         Assert.False(updater.HasExited);
