@@ -288,7 +288,7 @@ internal sealed class IdeoraPatchUpdaterForm : Form
         while (DateTime.UtcNow < deadline)
         {
             // A process whose state can't be read counts as not running here.
-            if (!AnyRunning(processes)) { foreach (var process in processes) { try { process.Dispose(); } catch { } } return; }
+            if (!AnyRunning(processes)) break;
             Thread.Sleep(250);
         }
         // Processes still running after the 8-second grace period are killed.
