@@ -201,16 +201,16 @@ internal sealed class IdeoraPatchUpdaterForm : Form
             Process.Start(new ProcessStartInfo(installedExe) { WorkingDirectory = installRoot, UseShellExecute = true });
             // Leaves the finished state on screen briefly before the window closes.
             Thread.Sleep(1000);
-            Ui(new Action(Close));
+            Ui(Close);
         }
         catch (Exception exception)
         {
             Log("修复失败：" + exception);
-            Ui(new Action(delegate
+            Ui(delegate
             {
                 SetProgress(0, "更新没有完成", exception.GetBaseException().Message);
                 MessageBox.Show(this, "更新没有完成。\r\n\r\n" + exception.GetBaseException().Message + "\r\n\r\n请检查网络后重新运行。", "Ideora 一键更新修复", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }));
+            });
         }
         finally
         {
