@@ -15,10 +15,9 @@ var packages = new Dictionary<string, byte[]>();
 
 void AddPackage(string folder, string name, string urlKey, string shaKey, string sizeKey)
 {
-    string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+    var zip = new MemoryStream();
     ZipFile.CreateFromDirectory(folder, zip);
-    byte[] bytes = File.ReadAllBytes(zip);
-    File.Delete(zip);
+    byte[] bytes = zip.ToArray();
     packages["/" + name] = bytes;
     latest[urlKey] = prefix + name;
     latest[shaKey] = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
